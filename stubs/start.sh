@@ -1,0 +1,18 @@
+#!/usr/bin/env bash
+# Starts the updater on this machine with the stand-ins from stubs/: builds it with this machine's
+# settings (stubs/App.config), puts the Sign Service stand-in (VELTARASignService.exe, version
+# 1.0.0.0) beside it, starts the stand-in update server, and runs the updater under Mono with the
+# arguments given (e.g. /silent). Needs an X display (Xvfb on a headless machine).
+set -euo pipefail
+cd "$(dirname "$0")/.."
+out=stubs/run
+dotnet build src -o "$out" -p:AppConfig="$PWD/stubs/App.config" -nologo -v:q
+dotnet build stubs/VELTARASignService -o "$out" -nologo -v:q
+python3 stubs/update-server/serve.py &
+server=$!
+trap 'kill $server' EXIT
+for _ in $(seq 150); do
+  (exec 3<>/dev/tcp/127.0.0.1/8443) 2>/dev/null && break
+  sleep 0.2
+done
+mono "$out/TeldaTia.exe" "$@"
