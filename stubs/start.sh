@@ -3,10 +3,16 @@
 # settings (stubs/App.config), puts the Sign Service stand-in (VELTARASignService.exe, version
 # 1.0.0.0) beside it, starts the stand-in update server, and runs the updater under Mono with the
 # arguments given (e.g. /silent). Needs an X display (Xvfb on a headless machine).
+# UPDATE_HOST names the stand-in server otherwise than localhost, which .NET never sends through a
+# proxy: e.g. UPDATE_HOST=$(hostname) where that name resolves to this machine.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 out=stubs/run
+rm -f "$out/TeldaTia.exe.config"
 dotnet build src -o "$out" -p:AppConfig="$PWD/stubs/App.config" -nologo -v:q
+if [ -n "${UPDATE_HOST:-}" ]; then
+  sed -i "s#https://localhost:8443/#https://$UPDATE_HOST:8443/#" "$out/TeldaTia.exe.config"
+fi
 dotnet build stubs/VELTARASignService -o "$out" -nologo -v:q
 python3 stubs/update-server/serve.py &
 server=$!

@@ -2,13 +2,15 @@
 """Stand-in for the VELTARA update server, which cannot be had here.
 
 Serves the folder www/ over HTTPS on 127.0.0.1:8443 (PORT overrides it) with a certificate for
-localhost that it makes with openssl and has Mono trust (cert-sync --user). At start it puts a
+localhost and this machine's host name that it makes with openssl and has Mono trust
+(cert-sync --user). At start it puts a
 placeholder package (zero bytes, not an installer) beside version.json, and sends it in timed
 pieces so that the updater's progress bar can be seen moving."""
 import functools
 import http.server
 import os
 import shutil
+import socket
 import ssl
 import subprocess
 import time
@@ -27,7 +29,7 @@ def make_certificate():
     if not os.path.exists(cert):
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "825",
                         "-keyout", key, "-out", cert, "-subj", "/CN=localhost",
-                        "-addext", "subjectAltName=DNS:localhost",
+                        "-addext", "subjectAltName=DNS:localhost,DNS:" + socket.gethostname(),
                         "-addext", "basicConstraints=critical,CA:TRUE"],
                        check=True, capture_output=True)
     subprocess.run(["cert-sync", "--user", cert], check=True, stdout=subprocess.DEVNULL)
