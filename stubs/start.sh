@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# Starts the updater on this machine with the stand-ins from stubs/: builds it with this machine's
-# settings (stubs/App.config), puts the Sign Service stand-in (VELTARASignService.exe, version
+# Starts the updater on this machine with the stand-ins from stubs/: builds it, puts this machine's
+# settings (stubs/TeldaTia.exe.config) and the Sign Service stand-in (VELTARASignService.exe, version
 # 1.0.0.0) beside it, starts the stand-in update server, and runs the updater under Mono with the
 # arguments given (e.g. /silent). Needs an X display (Xvfb on a headless machine).
 # UPDATE_HOST names the stand-in server otherwise than localhost, which .NET never sends through a
@@ -8,8 +8,8 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 out=stubs/run
-rm -f "$out/TeldaTia.exe.config"
-dotnet build src -o "$out" -p:AppConfig="$PWD/stubs/App.config" -nologo -v:q
+dotnet build src -o "$out" -nologo -v:q
+cp stubs/TeldaTia.exe.config "$out/"
 if [ -n "${UPDATE_HOST:-}" ]; then
   sed -i "s#https://localhost:8443/#https://$UPDATE_HOST:8443/#" "$out/TeldaTia.exe.config"
 fi
