@@ -21,8 +21,7 @@ namespace VELTARA.Configuration
 
         public Configuration()
         {
-            string path = Path.Combine(Path.Combine(Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VELTARA"), "SignService"), "Settings.xml");
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VELTARA", "SignService", "Settings.xml");
             if (!File.Exists(path)) return;
 
             XmlDocument doc = new XmlDocument();
