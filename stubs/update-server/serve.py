@@ -9,6 +9,7 @@ pieces so that the updater's progress bar can be seen moving."""
 import functools
 import http.server
 import os
+import secrets
 import shutil
 import socket
 import ssl
@@ -28,7 +29,7 @@ def make_certificate():
     cert, key = os.path.join(STATE, "localhost.crt"), os.path.join(STATE, "localhost.key")
     if not os.path.exists(cert):
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "825",
-                        "-keyout", key, "-out", cert, "-subj", "/CN=localhost",
+                        "-keyout", key, "-out", cert, "-subj", "/CN=localhost/serialNumber=" + secrets.token_hex(8),
                         "-addext", "subjectAltName=DNS:localhost,DNS:" + socket.gethostname(),
                         "-addext", "basicConstraints=critical,CA:TRUE"],
                        check=True, capture_output=True)

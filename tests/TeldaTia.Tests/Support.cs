@@ -36,7 +36,8 @@ namespace TeldaTia.Tests
             string path = Path.Combine(Dir, name);
             if (!File.Exists(path + ".pfx"))
             {
-                Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=" + name + " -addext " + extension +
+                Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=" + name + "/serialNumber=" + Guid.NewGuid().ToString("N") +
+                    " -addext " + extension +
                     " -addext basicConstraints=critical,CA:TRUE -keyout " + path + ".key -out " + path + ".crt");
                 // Mono reads PKCS#12 files only with the older SHA-1/3DES protection.
                 Run("openssl", "pkcs12 -export -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -inkey " +
