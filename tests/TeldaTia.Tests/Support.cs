@@ -272,8 +272,13 @@ namespace TeldaTia.Tests
 
         public void Click(string button) { OnUi(f => { ((Button)f.Controls.Find(button, true)[0]).PerformClick(); return 0; }); }
 
-        /// <summary>Waits until the check or install has put up the result panel.</summary>
-        public void WaitForResult() { WaitFor(() => Visible("pnlInfo")); }
+        /// <summary>Waits until the check or install has put up the result panel and its worker has ended.</summary>
+        public void WaitForResult()
+        {
+            // The worker shows the panel before it ends; a click before then finds it still busy.
+            FieldInfo worker = typeof(frmMain).GetField("bw", BindingFlags.NonPublic | BindingFlags.Instance);
+            WaitFor(() => Visible("pnlInfo") && !OnUi(f => ((System.ComponentModel.BackgroundWorker)worker.GetValue(f)).IsBusy));
+        }
 
         public void CloseWindow()
         {
