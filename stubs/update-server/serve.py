@@ -28,6 +28,7 @@ def make_certificate():
     os.makedirs(STATE, exist_ok=True)
     cert, key = os.path.join(STATE, "localhost.crt"), os.path.join(STATE, "localhost.key")
     if not os.path.exists(cert):
+        # A subject of its own: cert-sync drops a trusted certificate that shares its subject.
         subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "825",
                         "-keyout", key, "-out", cert, "-subj", "/CN=localhost/serialNumber=" + secrets.token_hex(8),
                         "-addext", "subjectAltName=DNS:localhost,DNS:" + socket.gethostname(),

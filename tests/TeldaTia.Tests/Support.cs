@@ -36,6 +36,7 @@ namespace TeldaTia.Tests
             string path = Path.Combine(Dir, name);
             if (!File.Exists(path + ".pfx"))
             {
+                // A subject of its own: cert-sync drops a trusted certificate that shares its subject.
                 Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=" + name + "/serialNumber=" + Guid.NewGuid().ToString("N") +
                     " -addext " + extension +
                     " -addext basicConstraints=critical,CA:TRUE -keyout " + path + ".key -out " + path + ".crt");
