@@ -65,7 +65,9 @@ namespace TeldaTia
                 bw.ReportProgress(0, new object[] { -1, "Kiểm tra thông tin cập nhật....", ProgressStatus.None, null });
                 this.downloader = new FileDownloader();
                 this.updateInfo = UpdateManifest.Fetch(this.downloader);
-                if (UpdateManifest.ParseVersion(this.updateInfo.Version) > this.installedVersion)
+                // CompareTo counts any version as newer than a null one (no VELTARASignService.exe),
+                // where the > operator would throw.
+                if (UpdateManifest.ParseVersion(this.updateInfo.Version).CompareTo(this.installedVersion) > 0)
                 {
                     ShowFrame(Frame.UpdateInfo);
                     // Result is set only on success. After an exception it stays null, and the

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -26,6 +27,18 @@ namespace TeldaTia.Tests
                 Assert.True(program.Visible("btnUpdate"));
                 Assert.Equal(new[] { "/down.json", "/version.json" }, server.Requests);
                 program.CloseWindow();
+
+                // With no VELTARASignService.exe beside the updater nothing is installed: the update is offered too.
+                string service = Path.Combine(Path.GetDirectoryName(typeof(frmMain).Assembly.Location), "VELTARASignService.exe");
+                File.Move(service, service + ".bak");
+                try
+                {
+                    var fresh = new RunningProgram();
+                    fresh.WaitForResult();
+                    Assert.Equal("Đã có cập nhật mới.", fresh.Text("lbTitle"));
+                    fresh.CloseWindow();
+                }
+                finally { File.Move(service + ".bak", service); }
             }
         }
 
