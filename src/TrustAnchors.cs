@@ -96,7 +96,7 @@ namespace TeldaTia
             }
         }
 
-        /// <summary>G13: TLS 1.2+, mọi lỗi chứng thư fail-closed theo neo tin cậy.</summary>
+        /// <summary>TLS 1.2+, mọi lỗi chứng thư fail-closed theo neo tin cậy.</summary>
         internal static void ConfigureStrictTls()
         {
             // These ServicePointManager settings are process-wide and affect every later
@@ -112,7 +112,7 @@ namespace TeldaTia
                     System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11);
                 System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
             }
-            // G16: mọi lỗi TLS đi qua cùng validator, chỉ chấp nhận khi cert cuối xây dựng được chuỗi đến neo nhúng sẵn.
+            // mọi lỗi TLS đi qua cùng validator, chỉ chấp nhận khi cert cuối xây dựng được chuỗi đến neo nhúng sẵn.
             System.Net.ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
         }
 

@@ -7,7 +7,7 @@ using System.Web.Script.Serialization;
 namespace TeldaTia
 {
     /// <summary>
-    /// G04: cập nhật không có xác thực toàn vẹn/nguồn gốc. Bộ cập nhật kiểm tra:
+    /// cập nhật không có xác thực toàn vẹn/nguồn gốc. Bộ cập nhật kiểm tra:
     ///   1) manifest JWS (chứng thư ký phải được phép, chuỗi tới neo tin cậy nhúng sẵn, có EKU chữ ký mã),
     ///   2) tệp MSI phải được ký Authenticode bởi chứng thư được phép,
     ///   3) mã SHA-256 của MSI, kích thước, mã sản phẩm MSI, phiên bản khớp manifest (chống hạ cấp).
@@ -31,7 +31,7 @@ namespace TeldaTia
                     // In unsigned mode the JSON is read directly, and ParseAndValidate skips the
                     // hash and size requirements.
                     if (SecurityPolicy.RequireSignedManifest)
-                        jsonBytes = FetchSigned(downloader, manifestUrl); // G04: phân tích sau khi xong crypto
+                        jsonBytes = FetchSigned(downloader, manifestUrl); // phân tích sau khi xong crypto
                     else
                         jsonBytes = downloader.DownloadBytes(manifestUrl, 65536L);
                     return ParseAndValidate(jsonBytes);
@@ -87,7 +87,7 @@ namespace TeldaTia
             return r.Payload;
         }
 
-        /// <summary>G04: chứng thư ký manifest phải có thumbprint được phép và chuỗi tới neo nhúng sẵn với EKU chữ ký mã.</summary>
+        /// <summary>chứng thư ký manifest phải có thumbprint được phép và chuỗi tới neo nhúng sẵn với EKU chữ ký mã.</summary>
         internal static void VerifySigner(X509Certificate2 signer)
         {
             // The thumbprint allow-list is checked first, so an unlisted certificate fails even if

@@ -8,7 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace TeldaTia
 {
     /// <summary>
-    /// G20 + G11 + G06 + G18: tệp bắt buộc `.msi`, mở một lần theo handle, file system attributes,
+    /// tệp bắt buộc `.msi`, mở một lần theo handle, file system attributes,
     /// final path, Authenticode trên cùng handle, package UpgradeCode + ProductVersion,
     /// rồi install bằng msiexec.
     /// </summary>
@@ -17,7 +17,7 @@ namespace TeldaTia
         /// <summary>
         /// Null after Dispose. Install checks it so msiexec never runs once the lock is released.
         /// </summary>
-        FileStream lockStream;   // FileShare.Read: giữ khóa tới khi install xong (G11)
+        FileStream lockStream;   // FileShare.Read: giữ khóa tới khi install xong
         public string FinalPath { get; private set; }
         public Version ProductVersion { get; private set; }
 
@@ -39,11 +39,11 @@ namespace TeldaTia
             VerifiedPackage pkg = new VerifiedPackage();
             try
             {
-                // G20: mở một lần, đo và băm trên CÙNG handle (không mở lại theo đường dẫn).
+                // mở một lần, đo và băm trên CÙNG handle (không mở lại theo đường dẫn).
                 pkg.lockStream = new FileStream(path, FileMode.Open, System.IO.FileAccess.Read,
                     FileShare.Read, 65536, FileOptions.SequentialScan);
 
-                // G20: reparse point / hard link / đường dẫn cuối.
+                // reparse point / hard link / đường dẫn cuối.
                 NativeMethods.BY_HANDLE_FILE_INFORMATION info;
                 // Attributes are read from the open handle, not the path, so they describe the
                 // file actually being hashed.
@@ -79,7 +79,7 @@ namespace TeldaTia
                         throw new Exception("Mã băm tệp cài đặt không khớp thông tin phiên bản đã ký.");
                 }
 
-                // G18: Authenticode trên cùng handle.
+                // Authenticode trên cùng handle.
                 WinVerifyTrustResult trust = WinTrust.Verify(pkg.FinalPath, pkg.lockStream.SafeFileHandle);
                 // Any result other than Ok aborts. The code is shown as eight hex digits.
                 if (trust != WinVerifyTrustResult.Ok)
@@ -91,7 +91,7 @@ namespace TeldaTia
                 if (!SecurityPolicy.IsTrustedSignerThumbprint(pkgSigner.Thumbprint))
                     throw new Exception("Nguồn cập nhật không xác thực (người ký không được phép).");
 
-                // G06: đúng sản phẩm, phiên bản MSI phải khớp manifest đã ký và mới hơn cài hiện tại.
+                // đúng sản phẩm, phiên bản MSI phải khớp manifest đã ký và mới hơn cài hiện tại.
                 string upgradeCode = ReadMsiProperty(pkg.FinalPath, "UpgradeCode");
                 // UpgradeCode ties the package to this product, so a validly signed MSI of another
                 // product is refused.
@@ -116,14 +116,14 @@ namespace TeldaTia
             catch { pkg.Dispose(); throw; }
         }
 
-        /// <summary>G11: chạy msiexec trong khi tệp cài đặt vẫn đang bị khóa ghi.</summary>
+        /// <summary>chạy msiexec trong khi tệp cài đặt vẫn đang bị khóa ghi.</summary>
         internal int Install()
         {
             // Without the held lock, the file could be opened for writing between verification and
             // msiexec reading it.
             if (lockStream == null) throw new ObjectDisposedException("VerifiedPackage");
 
-            // G26: msiexec đường dẫn cố định trong System32 (không PATH).
+            // msiexec đường dẫn cố định trong System32 (không PATH).
             string msiexec = Path.Combine(Environment.SystemDirectory, "msiexec.exe");
             var psi = new ProcessStartInfo();
             // A full System32 path rather than a bare name, so PATH and the working directory
@@ -175,7 +175,7 @@ namespace TeldaTia
                 uint size = 256;
                 var sb = new System.Text.StringBuilder((int)size);
                 err = NativeMethods.MsiRecordGetString(record, 1, sb, ref size);
-                if (err == 234) // ERROR_MORE_DATA (G21)
+                if (err == 234) // ERROR_MORE_DATA
                 {
                     size++;
                     sb = new System.Text.StringBuilder((int)size);
