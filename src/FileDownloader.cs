@@ -64,8 +64,7 @@ namespace TeldaTia
 
         private void Download(string url, Stream destination, long maxSize, long expectedSize, bool reportProgress)
         {
-            HttpWebResponse response = GetResponse(url);
-            using (response)
+            using (HttpWebResponse response = GetResponse(url))
             {
                 if (response.StatusCode != System.Net.HttpStatusCode.OK)
                 {
